@@ -3567,7 +3567,7 @@ namespace BatteryTest
 
         #endregion
 
-        static int Main(string[] args)
+        private static int RunBatteryTest(Program BT, string[] args)
         {
             bool ACPowerOn;
             uint ChargeControlStatus = 0xFF;
@@ -3581,6 +3581,381 @@ namespace BatteryTest
             ushort SystemBatteryCount;
             byte BatteryIndex;
 
+            BT.ParseCommandLineOptions(args);
+
+            //CASL Path Setup
+            string CASLDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            if (Environment.Is64BitOperatingSystem)
+            {
+                CASLDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            }
+            if (File.Exists(CASLDir + "\\HP\\Shared\\Net4.5\\Interop.hputilsLib.dll"))
+            {
+                BT.DebugPrint("CASL Found in HP Folder");
+                BT.WriteDebugLogs("CASL Found in HP Folder");
+                CASLDir = CASLDir + "\\HP\\Shared\\Net4.5\\Interop.hputilsLib.dll";
+            }
+            else if (File.Exists(CASLDir + "\\MellaDor\\Shared\\Net4.5\\Interop.hputilsLib.dll"))
+            {
+                BT.DebugPrint("CASL Found in MellaDor Folder");
+                BT.WriteDebugLogs("CASL Found in MellaDor Folder");
+                CASLDir = CASLDir + "\\MellaDor\\Shared\\Net4.5\\Interop.hputilsLib.dll";
+            }
+            else
+            {
+                BT.DebugPrint("CASL not Found!");
+                BT.WriteDebugLogs("CASL not Found!");
+                return (3);
+            }
+            //CASL Initialization
+            Assembly CASLAssembly = Assembly.LoadFrom(CASLDir);
+            Type CaslCommandType = CASLAssembly.GetType("hputilsLib.CaslCommandClass", false);
+            BT.CASL_ClassObject = Activator.CreateInstance(CaslCommandType);
+            BT.CASL_Get = CaslCommandType.GetMethod("Get");
+            BT.CASL_Set = CaslCommandType.GetMethod("Set");
+            BT.CASL_Execute = CaslCommandType.GetMethod("Execute");
+
+            //CASL Version Info
+            BT.GetCASLVersionInfo();
+
+            if (BT.DumpXML)
+            {
+                BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
+
+                SystemBatteryCount = 0;
+                BatteryData[0].Present = false;
+                BatteryData[1].Present = false;
+                BatteryData[2].Present = false;
+                BatteryData[0].TestResult = 0xFF;
+                BatteryData[1].TestResult = 0xFF;
+                BatteryData[2].TestResult = 0xFF;
+
+                for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
+                {
+                    BatteryDataTestResult = BT.GetBatteryInfo(BatteryIndex, out BatteryDataXmlString);
+                    if (BatteryDataTestResult == 0)
+                    {
+                        BatteryXmlData[BatteryIndex] = new XmlDocument();
+                        BatteryXmlData[BatteryIndex].LoadXml((string)BatteryDataXmlString);
+                        BT.DebugPrint("Raw dump of XML Data for Battery " + BatteryIndex);
+                        BT.WriteDebugLogs("Raw dump of XML Data for Battery " + BatteryIndex);
+                        BT.DebugPrint(BatteryXmlData[BatteryIndex].InnerXml);
+                        BT.WriteDebugLogs(BatteryXmlData[BatteryIndex].InnerXml);
+
+                        try
+                        {
+                            if (BT.XMLDirectory != null) //Input Directory.
+                            {
+                                string TempString = (string)BT.XMLDirectory;
+                                if (BT.XMLDirectory.Length == 0) //No Output Directory.
+                                {
+                                    Directory.CreateDirectory(BT.DefaultXMLPath);
+                                    BatteryXmlData[BatteryIndex].Save(BT.DefaultXMLPath + "RawDumpForBattery" + BatteryIndex + ".xml");
+                                }
+                                else if (TempString.ToLower().Contains(".xml")) //Output File.
+                                {
+                                    BatteryXmlData[BatteryIndex].Save(BT.XMLDirectory);
+                                }
+                                else
+                                {
+                                    Directory.CreateDirectory(BT.XMLDirectory);
+
+                                    if (!(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('/')) && !(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('\\')))
+                                    {
+                                        BT.XMLDirectory += '/';
+                                    }
+
+                                    BatteryXmlData[BatteryIndex].Save(BT.XMLDirectory + "RawDumpForBattery" + BatteryIndex + ".xml");
+                                }//Not end with .xml and no out file(with directory)
+                            }
+                            else
+                            {
+                                Directory.CreateDirectory(BT.DefaultXMLPath);
+                                BatteryXmlData[BatteryIndex].Save(BT.DefaultXMLPath + "RawDumpForBattery" + BatteryIndex + ".xml");
+                            }
+                        }
+                        catch (System.Exception e)
+                        {
+                            Console.WriteLine(e.Message);
+                        }
+
+                    }
+                    else
+                    {
+                        BT.DebugPrint("Failed to get Raw Data for Battery " + BatteryIndex);
+                        BT.WriteDebugLogs("Failed to get Raw Data for Battery " + BatteryIndex);
+                    }
+                }
+                return (0);
+            }
+
+            if (BT.ACAdapterTest || BT.PowerSourceTest)
+            {
+                BT.DebugPrint("Running ACAdapterTest...");
+                BT.WriteDebugLogs("Running ACAdapterTest...");
+
+                if (BT.CDM_Mode)
+                {
+                    CDM_LogString("AC Adapter Test Started");
+                    CDM_UpdatePercentage(0);
+                }
+
+                BT.WriteDebugLogs("AC Adapter Test Started");
+
+                Result = BT.AC_AdapterTest();
+                if (BT.CDM_Mode)
+                {
+                    CDM_UpdatePercentage(100);
+                    CDM_LogString("AC Adapter Test Finished");
+                }
+                BT.DebugPrint("AC Adapter Test Complete");
+                BT.WriteDebugLogs("AC Adapter Test Complete");
+
+                if (Result)
+                {
+                    if (!BT.PowerSourceTest)
+                    {
+                        if (BT.CDM_Mode)
+                        {
+                            CDM_EndTest(0);
+                        }
+                        return (0);
+                    }
+                }
+                else
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(1);
+                    }
+                    return (0);
+                }
+            }
+
+            ACPowerOn = BT.GetACPowerStatus();
+            BT.DebugPrint("AC Power            : " + ACPowerOn);
+            BT.WriteDebugLogs("AC Power            : " + ACPowerOn);
+
+            UInt32 ACStatus = 0x00;
+            ACadapterOK = BT.GetSmartAdapterStatus(ref ACStatus);
+
+            //Test Number of Batteries
+            BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
+            BT.DebugPrint("Batteries Supported : " + BT.SystemBatterySupport);
+            BT.WriteDebugLogs("Batteries Supported : " + BT.SystemBatterySupport);
+
+            SystemBatteryCount = 0;
+            BatteryData[0].Present = false;
+            BatteryData[1].Present = false;
+            BatteryData[2].Present = false;
+            BatteryData[0].TestResult = 0xFF;
+            BatteryData[1].TestResult = 0xFF;
+            BatteryData[2].TestResult = 0xFF;
+
+            for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
+            {
+                BatteryDataTestResult = BT.GetBatteryInfo(BatteryIndex, out BatteryDataXmlString);
+                if (BatteryDataTestResult == 0)
+                {
+                    BatteryXmlData[BatteryIndex] = new XmlDocument();
+                    BatteryXmlData[BatteryIndex].LoadXml((string)BatteryDataXmlString);
+                    BT.DebugPrint("Raw dump of XML Data for Battery " + BatteryIndex);
+                    BT.DebugPrint(BatteryXmlData[BatteryIndex].InnerXml);
+                    BT.DebugPrint("...");
+                    BT.WriteDebugLogs("Raw dump of XML Data for Battery " + BatteryIndex);
+                    BT.WriteDebugLogs(BatteryXmlData[BatteryIndex].InnerXml);
+                    BT.WriteDebugLogs("...");
+                }
+                else
+                {
+                    BatteryData[BatteryIndex].TestResult = BatteryDataTestResult;
+                }
+
+            }
+            for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
+            {
+                //Parse Battery Info
+                BT.ParseBatteryData(BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
+
+                // Check Design Voltage, Design Capacity and Temperature - Not Present if this fails.
+                if (BatteryData[BatteryIndex].TestResult != 0x60)
+                {
+                    if ((BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 4) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 4))// Design voltage must match 1 to 4 cells of 3.56V - 3.85V.
+                     && (BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 3) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 3))
+                     && (BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 2) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 2))
+                     && (BatteryInfo[BatteryIndex].DesignVoltage < 3560 || BatteryInfo[BatteryIndex].DesignVoltage > 3850))
+                    {
+                        BatteryData[BatteryIndex].TestResult = 0x90;
+                    }
+                    else if (BatteryInfo[BatteryIndex].DesignCapacity == 0) //As some error can end up return 0 for voltage.. check capacity too..
+                    {
+                        BatteryData[BatteryIndex].TestResult = 0x90;
+                    }
+                    else if (BatteryInfo[BatteryIndex].Temperature > 200)
+                    {
+                        BatteryData[BatteryIndex].TestResult = 0x90;
+                    }
+                    else
+                    {
+                        BatteryData[BatteryIndex].Present = true;
+                        SystemBatteryCount++;
+                    }
+                }
+            }
+
+            BT.DebugPrint("Batteries Present   : " + SystemBatteryCount);
+            BT.WriteDebugLogs("Batteries Present   : " + SystemBatteryCount);
+
+            BT.ChargeControlSupported = ChargeControlSupport.NotSupported; //Assume Not Supported
+                                                                           //Test for Charge Control
+            if (ACPowerOn == true)
+            {
+                BT.ChargeControlSupported = BT.GetChargeControlStatus(out ChargeControlStatus);
+            }
+
+            BT.DebugPrint("Charge Control      : " + BT.ChargeControlSupported);
+            BT.WriteDebugLogs("Charge Control      : " + BT.ChargeControlSupported);
+
+            if (BT.CalibrationTest)
+            {
+                BT.DebugPrint("Running Battery Calibration Test...");
+                BT.WriteDebugLogs("Running Battery Calibration Test...");
+
+                if (BT.CDM_Mode)
+                {
+                    CDM_LogString("Battery Calibration Test Started");
+                    CDM_UpdatePercentage(0);
+                }
+
+                BT.WriteDebugLogs("Battery Calibration Test Started");
+
+                Result = BT.BatteryCalibrationTest(BT.User_Select_BatteryIndex, ACPowerOn, BatteryXmlData, BatteryData, BatteryInfo);
+                if (BT.CDM_Mode)
+                {
+                    CDM_UpdatePercentage(100);
+                    CDM_LogString("Battery Calibration Test Finished");
+                }
+
+                BT.WriteDebugLogs("Battery Calibration Test Finished");
+
+                if (Result)
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(0);
+                    }
+                    return (0);
+                }
+                else
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(1);
+
+                        BT.DebugPrint("Battery Calibration Test Complete");
+                        BT.WriteDebugLogs("Battery Calibration Test Complete");
+                    }
+                    return (0);
+                }
+            }
+
+            if (BT.StateTest || BT.PowerSourceTest)
+            {
+                BT.DebugPrint("Running StateTest...");
+                BT.WriteDebugLogs("Running StateTest...");
+
+                if (BT.CDM_Mode)
+                {
+                    CDM_LogString("Battery State Test Started");
+                    CDM_UpdatePercentage(0);
+                }
+
+                BT.WriteDebugLogs("Battery State Test Started");
+
+                Result = BT.BatteryStateTest(SystemBatteryCount, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK);
+                        
+                if (BT.CDM_Mode)
+                {
+                    CDM_UpdatePercentage(100);
+                    CDM_LogString("Battery State Test Finished");
+                }
+                        
+                BT.WriteDebugLogs("Battery State Test Finished");
+
+                if (Result)
+                {
+                    if (!BT.PowerSourceTest)
+                    {
+                        if (BT.CDM_Mode)
+                        {
+                            CDM_EndTest(0);
+                        }
+
+                        BT.DebugPrint("Battery Test Complete");
+                        BT.WriteDebugLogs("Battery Test Complete");
+                        return (0);
+                    }
+                }
+                else
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(1);
+
+                        BT.DebugPrint("Battery Test Complete");
+                        BT.WriteDebugLogs("Battery Test Complete");
+                        return (0);
+                    }
+                }
+            }
+
+            if (BT.ChargeTest || BT.PowerSourceTest)
+            {
+                BT.DebugPrint("Running ChargeTest...");
+                BT.WriteDebugLogs("Running ChargeTest...");
+
+                if (BT.CDM_Mode)
+                {
+                    CDM_LogString("Battery Charge Test Started");
+                    CDM_UpdatePercentage(0);
+                }
+
+                BT.WriteDebugLogs("Battery Charge Test Started");
+
+                Result = BT.BatteryChargeTest(BT.User_Select_BatteryIndex, ACPowerOn, SystemBatteryCount, BatteryXmlData, BatteryData, BatteryInfo);
+
+                if (BT.CDM_Mode)
+                {
+                    CDM_UpdatePercentage(100);
+                    CDM_LogString("Battery Charge Test Finished");
+                }
+
+                BT.WriteDebugLogs("Battery Charge Test Finished");
+
+                if (Result)
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(0);
+                    }
+                }
+                else
+                {
+                    if (BT.CDM_Mode)
+                    {
+                        CDM_EndTest(1);
+                    }
+                }
+
+                BT.DebugPrint("Battery Test Complete");
+                BT.WriteDebugLogs("Battery Test Complete");
+            }
+
+            return (0);
+        }
+
+        static int Main(string[] args)
+        {
             String MutexName = "4e3053df-427c-47a4-b315-a3cd92d7faf7";
             String GlobalMutexName = string.Format(@"Global\{{{0}}}", MutexName);
             MutexAccessRule AllowEveryoneRule = new MutexAccessRule(
@@ -3620,377 +3995,7 @@ namespace BatteryTest
                         return (1);
                     }
 
-                    BT.ParseCommandLineOptions(args);
-
-                    //CASL Path Setup
-                    string CASLDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                    if (Environment.Is64BitOperatingSystem)
-                    {
-                        CASLDir = Path.GetPathRoot(Environment.SystemDirectory) + "Program Files (x86)";
-                    }
-                    if (File.Exists(CASLDir + "\\HP\\Shared\\Net4.5\\Interop.hputilsLib.dll"))
-                    {
-                        BT.DebugPrint("CASL Found in HP Folder");
-                        BT.WriteDebugLogs("CASL Found in HP Folder");
-                        CASLDir = CASLDir + "\\HP\\Shared\\Net4.5\\Interop.hputilsLib.dll";
-                    }
-                    else if (File.Exists(CASLDir + "\\MellaDor\\Shared\\Net4.5\\Interop.hputilsLib.dll"))
-                    {
-                        BT.DebugPrint("CASL Found in MellaDor Folder");
-                        BT.WriteDebugLogs("CASL Found in MellaDor Folder");
-                        CASLDir = CASLDir + "\\MellaDor\\Shared\\Net4.5\\Interop.hputilsLib.dll";
-                    }
-                    else
-                    {
-                        BT.DebugPrint("CASL not Found!");
-                        BT.WriteDebugLogs("CASL not Found!");
-                        return (3);
-                    }
-                    //CASL Initialization
-                    Assembly CASLAssembly = Assembly.LoadFrom(CASLDir);
-                    Type CaslCommandType = CASLAssembly.GetType("hputilsLib.CaslCommandClass", false);
-                    BT.CASL_ClassObject = Activator.CreateInstance(CaslCommandType);
-                    BT.CASL_Get = CaslCommandType.GetMethod("Get");
-                    BT.CASL_Set = CaslCommandType.GetMethod("Set");
-                    BT.CASL_Execute = CaslCommandType.GetMethod("Execute");
-
-                    //CASL Version Info
-                    BT.GetCASLVersionInfo();
-
-                    if (BT.DumpXML)
-                    {
-                        BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
-
-                        SystemBatteryCount = 0;
-                        BatteryData[0].Present = false;
-                        BatteryData[1].Present = false;
-                        BatteryData[2].Present = false;
-                        BatteryData[0].TestResult = 0xFF;
-                        BatteryData[1].TestResult = 0xFF;
-                        BatteryData[2].TestResult = 0xFF;
-
-                        for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
-                        {
-                            BatteryDataTestResult = BT.GetBatteryInfo(BatteryIndex, out BatteryDataXmlString);
-                            if (BatteryDataTestResult == 0)
-                            {
-                                BatteryXmlData[BatteryIndex] = new XmlDocument();
-                                BatteryXmlData[BatteryIndex].LoadXml((string)BatteryDataXmlString);
-                                BT.DebugPrint("Raw dump of XML Data for Battery " + BatteryIndex);
-                                BT.WriteDebugLogs("Raw dump of XML Data for Battery " + BatteryIndex);
-                                BT.DebugPrint(BatteryXmlData[BatteryIndex].InnerXml);
-                                BT.WriteDebugLogs(BatteryXmlData[BatteryIndex].InnerXml);
-
-                                try
-                                {
-                                    if (BT.XMLDirectory != null) //Input Directory.
-                                    {
-                                        string TempString = (string)BT.XMLDirectory;
-                                        if (BT.XMLDirectory.Length == 0) //No Output Directory.
-                                        {
-                                            Directory.CreateDirectory(BT.DefaultXMLPath);
-                                            BatteryXmlData[BatteryIndex].Save(BT.DefaultXMLPath + "RawDumpForBattery" + BatteryIndex + ".xml");
-                                        }
-                                        else if (TempString.ToLower().Contains(".xml")) //Output File.
-                                        {
-                                            BatteryXmlData[BatteryIndex].Save(BT.XMLDirectory);
-                                        }
-                                        else
-                                        {
-                                            Directory.CreateDirectory(BT.XMLDirectory);
-
-                                            if (!(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('/')) && !(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('\\')))
-                                            {
-                                                BT.XMLDirectory += '/';
-                                            }
-
-                                            BatteryXmlData[BatteryIndex].Save(BT.XMLDirectory + "RawDumpForBattery" + BatteryIndex + ".xml");
-                                        }//Not end with .xml and no out file(with directory)
-                                    }
-                                    else
-                                    {
-                                        Directory.CreateDirectory(BT.DefaultXMLPath);
-                                        BatteryXmlData[BatteryIndex].Save(BT.DefaultXMLPath + "RawDumpForBattery" + BatteryIndex + ".xml");
-                                    }
-                                }
-                                catch (System.Exception e)
-                                {
-                                    Console.WriteLine(e.Message);
-                                }
-
-                            }
-                            else
-                            {
-                                BT.DebugPrint("Failed to get Raw Data for Battery " + BatteryIndex);
-                                BT.WriteDebugLogs("Failed to get Raw Data for Battery " + BatteryIndex);
-                            }
-                        }
-                        return (0);
-                    }
-
-                    if (BT.ACAdapterTest || BT.PowerSourceTest)
-                    {
-                        BT.DebugPrint("Running ACAdapterTest...");
-                        BT.WriteDebugLogs("Running ACAdapterTest...");
-
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_LogString("AC Adapter Test Started");
-                            CDM_UpdatePercentage(0);
-                        }
-
-                        BT.WriteDebugLogs("AC Adapter Test Started");
-
-                        Result = BT.AC_AdapterTest();
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_UpdatePercentage(100);
-                            CDM_LogString("AC Adapter Test Finished");
-                        }
-                        BT.DebugPrint("AC Adapter Test Complete");
-                        BT.WriteDebugLogs("AC Adapter Test Complete");
-
-                        if (Result)
-                        {
-                            if (!BT.PowerSourceTest)
-                            {
-                                if (BT.CDM_Mode)
-                                {
-                                    CDM_EndTest(0);
-                                }
-                                return (0);
-                            }
-                        }
-                        else
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(1);
-                            }
-                            return (0);
-                        }
-                    }
-
-                    ACPowerOn = BT.GetACPowerStatus();
-                    BT.DebugPrint("AC Power            : " + ACPowerOn);
-                    BT.WriteDebugLogs("AC Power            : " + ACPowerOn);
-
-                    UInt32 ACStatus = 0x00;
-                    ACadapterOK = BT.GetSmartAdapterStatus(ref ACStatus);
-
-                    //Test Number of Batteries
-                    BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
-                    BT.DebugPrint("Batteries Supported : " + BT.SystemBatterySupport);
-                    BT.WriteDebugLogs("Batteries Supported : " + BT.SystemBatterySupport);
-
-                    SystemBatteryCount = 0;
-                    BatteryData[0].Present = false;
-                    BatteryData[1].Present = false;
-                    BatteryData[2].Present = false;
-                    BatteryData[0].TestResult = 0xFF;
-                    BatteryData[1].TestResult = 0xFF;
-                    BatteryData[2].TestResult = 0xFF;
-
-                    for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
-                    {
-                        BatteryDataTestResult = BT.GetBatteryInfo(BatteryIndex, out BatteryDataXmlString);
-                        if (BatteryDataTestResult == 0)
-                        {
-                            BatteryXmlData[BatteryIndex] = new XmlDocument();
-                            BatteryXmlData[BatteryIndex].LoadXml((string)BatteryDataXmlString);
-                            BT.DebugPrint("Raw dump of XML Data for Battery " + BatteryIndex);
-                            BT.DebugPrint(BatteryXmlData[BatteryIndex].InnerXml);
-                            BT.DebugPrint("...");
-                            BT.WriteDebugLogs("Raw dump of XML Data for Battery " + BatteryIndex);
-                            BT.WriteDebugLogs(BatteryXmlData[BatteryIndex].InnerXml);
-                            BT.WriteDebugLogs("...");
-                        }
-                        else
-                        {
-                            BatteryData[BatteryIndex].TestResult = BatteryDataTestResult;
-                        }
-
-                    }
-                    for (BatteryIndex = 0; BatteryIndex < BT.SystemBatterySupport; BatteryIndex++)
-                    {
-                        //Parse Battery Info
-                        BT.ParseBatteryData(BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
-
-                        // Check Design Voltage, Design Capacity and Temperature - Not Present if this fails.
-                        if (BatteryData[BatteryIndex].TestResult != 0x60)
-                        {
-                            if ((BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 4) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 4))// Design voltage must match 1 to 4 cells of 3.56V - 3.85V.
-                             && (BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 3) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 3))
-                             && (BatteryInfo[BatteryIndex].DesignVoltage < (3560 * 2) || BatteryInfo[BatteryIndex].DesignVoltage > (3850 * 2))
-                             && (BatteryInfo[BatteryIndex].DesignVoltage < 3560 || BatteryInfo[BatteryIndex].DesignVoltage > 3850))
-                            {
-                                BatteryData[BatteryIndex].TestResult = 0x90;
-                            }
-                            else if (BatteryInfo[BatteryIndex].DesignCapacity == 0) //As some error can end up return 0 for voltage.. check capacity too..
-                            {
-                                BatteryData[BatteryIndex].TestResult = 0x90;
-                            }
-                            else if (BatteryInfo[BatteryIndex].Temperature > 200)
-                            {
-                                BatteryData[BatteryIndex].TestResult = 0x90;
-                            }
-                            else
-                            {
-                                BatteryData[BatteryIndex].Present = true;
-                                SystemBatteryCount++;
-                            }
-                        }
-                    }
-
-                    BT.DebugPrint("Batteries Present   : " + SystemBatteryCount);
-                    BT.WriteDebugLogs("Batteries Present   : " + SystemBatteryCount);
-
-                    BT.ChargeControlSupported = ChargeControlSupport.NotSupported; //Assume Not Supported
-                                                                                   //Test for Charge Control
-                    if (ACPowerOn == true)
-                    {
-                        BT.ChargeControlSupported = BT.GetChargeControlStatus(out ChargeControlStatus);
-                    }
-
-                    BT.DebugPrint("Charge Control      : " + BT.ChargeControlSupported);
-                    BT.WriteDebugLogs("Charge Control      : " + BT.ChargeControlSupported);
-
-                    if (BT.CalibrationTest)
-                    {
-                        BT.DebugPrint("Running Battery Calibration Test...");
-                        BT.WriteDebugLogs("Running Battery Calibration Test...");
-
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_LogString("Battery Calibration Test Started");
-                            CDM_UpdatePercentage(0);
-                        }
-
-                        BT.WriteDebugLogs("Battery Calibration Test Started");
-
-                        Result = BT.BatteryCalibrationTest(BT.User_Select_BatteryIndex, ACPowerOn, BatteryXmlData, BatteryData, BatteryInfo);
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_UpdatePercentage(100);
-                            CDM_LogString("Battery Calibration Test Finished");
-                        }
-
-                        BT.WriteDebugLogs("Battery Calibration Test Finished");
-
-                        if (Result)
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(0);
-                            }
-                            return (0);
-                        }
-                        else
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(1);
-
-                                BT.DebugPrint("Battery Calibration Test Complete");
-                                BT.WriteDebugLogs("Battery Calibration Test Complete");
-                            }
-                            return (0);
-                        }
-                    }
-
-                    if (BT.StateTest || BT.PowerSourceTest)
-                    {
-                        BT.DebugPrint("Running StateTest...");
-                        BT.WriteDebugLogs("Running StateTest...");
-
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_LogString("Battery State Test Started");
-                            CDM_UpdatePercentage(0);
-                        }
-
-                        BT.WriteDebugLogs("Battery State Test Started");
-
-                        Result = BT.BatteryStateTest(SystemBatteryCount, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK);
-                        
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_UpdatePercentage(100);
-                            CDM_LogString("Battery State Test Finished");
-                        }
-                        
-                        BT.WriteDebugLogs("Battery State Test Finished");
-
-                        if (Result)
-                        {
-                            if (!BT.PowerSourceTest)
-                            {
-                                if (BT.CDM_Mode)
-                                {
-                                    CDM_EndTest(0);
-                                }
-
-                                BT.DebugPrint("Battery Test Complete");
-                                BT.WriteDebugLogs("Battery Test Complete");
-                                return (0);
-                            }
-                        }
-                        else
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(1);
-
-                                BT.DebugPrint("Battery Test Complete");
-                                BT.WriteDebugLogs("Battery Test Complete");
-                                return (0);
-                            }
-                        }
-                    }
-
-                    if (BT.ChargeTest || BT.PowerSourceTest)
-                    {
-                        BT.DebugPrint("Running ChargeTest...");
-                        BT.WriteDebugLogs("Running ChargeTest...");
-
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_LogString("Battery Charge Test Started");
-                            CDM_UpdatePercentage(0);
-                        }
-
-                        BT.WriteDebugLogs("Battery Charge Test Started");
-
-                        Result = BT.BatteryChargeTest(BT.User_Select_BatteryIndex, ACPowerOn, SystemBatteryCount, BatteryXmlData, BatteryData, BatteryInfo);
-
-                        if (BT.CDM_Mode)
-                        {
-                            CDM_UpdatePercentage(100);
-                            CDM_LogString("Battery Charge Test Finished");
-                        }
-
-                        BT.WriteDebugLogs("Battery Charge Test Finished");
-
-                        if (Result)
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(0);
-                            }
-                        }
-                        else
-                        {
-                            if (BT.CDM_Mode)
-                            {
-                                CDM_EndTest(1);
-                            }
-                        }
-
-                        BT.DebugPrint("Battery Test Complete");
-                        BT.WriteDebugLogs("Battery Test Complete");
-                    }
-
-                    return (0);
+                    return RunBatteryTest(BT, args);
                 }
                 finally
                 {
