@@ -25,6 +25,7 @@ static unsigned short LookUp(const unsigned short *Manufacturer, const unsigned 
     const char *Path = getenv("BATTERYTEST_MACHINE");
     FILE *Machine = Path != NULL ? fopen(Path, "r") : NULL;
     size_t Length;
+    int Used;
     char *Row, *End;
 
     if (Machine == NULL)
@@ -43,14 +44,15 @@ static unsigned short LookUp(const unsigned short *Manufacturer, const unsigned 
     {
         return 0;
     }
-    for (Row = strchr(Row, '>') + 1; Row != NULL && Row < End; Row = strchr(Row, '\n'), Row = Row != NULL ? Row + 1 : NULL)
+    *End = 0;
+    Row += strlen("<BatteryCodes>");
+    while (sscanf(Row, "%127s %127s %u %u %u%n", RowName, RowSystem, &Values[0], &Values[1], &Values[2], &Used) == 5)
     {
-        if (sscanf(Row, "%127s %127s %u %u %u", RowName, RowSystem, &Values[0], &Values[1], &Values[2]) == 5 &&
-            strcmp(RowName, Name) == 0 &&
-            (SystemId == NULL || strcmp(RowSystem, "*") == 0 || strcmp(RowSystem, System) == 0))
+        if (strcmp(RowName, Name) == 0 && (SystemId == NULL || strcmp(RowSystem, "*") == 0 || strcmp(RowSystem, System) == 0))
         {
             return (unsigned short)Values[Field];
         }
+        Row += Used;
     }
     return 0;
 }
