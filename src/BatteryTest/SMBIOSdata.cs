@@ -97,7 +97,7 @@ namespace BatteryTest
                 {
                     for (int i = 0; i < table.TableStrings.Length; i++)
                     {
-                        if (!table.TableStrings[i].Equals(0))
+                        if (!table.TableStrings[i].Equals(""))
                         {
                             StringTable11 += table.TableStrings[i];
                         }

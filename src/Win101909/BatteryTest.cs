@@ -58,6 +58,9 @@ namespace BatteryTest
         [DllImport("HpBatteryCdm.dll", CharSet = CharSet.Unicode)]
         public static extern void CDM_EndTest(int Status);
 
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hWnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
         #endregion
 
         #region Data Structures
@@ -110,6 +113,33 @@ namespace BatteryTest
             [FieldOffset(1)] public byte Command;
             [FieldOffset(2)] public Int16 Reserved;
             [FieldOffset(0)] public UInt32 Input;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
         }
 
         #endregion
@@ -191,7 +221,7 @@ namespace BatteryTest
                     {
                         Directory.CreateDirectory(DebugLogDirectory);
 
-                        if (!(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('/')) && !(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('\\')))
+                        if (!(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals("/")) && !(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals("\\")))
                         {
                             TempString += '/';
                         }
@@ -325,6 +355,10 @@ namespace BatteryTest
 
         private const ushort BATT_STATUS_OVER_CHARGED_ALARM = 0x8000;
         private const ushort BATT_STATUS_OVER_TEMP_ALARM = 0x1000;
+
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_CHOICE_FILE = 1;
 
         //
         // Manufacture Data Signature definitions
@@ -912,7 +946,7 @@ namespace BatteryTest
                 X509Certificate SignerCertificate = X509Certificate.CreateFromSignedFile(SignedFile);
                 if (SignerCertificate != null)
                 {
-                    if (SignerCertificate.Subject.Contains("HP Inc."))
+                    if (SignerCertificate.Subject.Contains("HP Inc.") && FileSignatureIsTrusted(SignedFile))
                     {
                         DebugPrint("File " + SignedFile + " is signed by HP!");
                         return true;
@@ -934,6 +968,29 @@ namespace BatteryTest
             }
 
             return false;
+        }
+
+        private bool FileSignatureIsTrusted(string SignedFile) //WinVerifyTrust checks the file's signature, its chain and trust.
+        {
+            WINTRUST_FILE_INFO FileInfo = new WINTRUST_FILE_INFO();
+            FileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
+            FileInfo.pcwszFilePath = SignedFile;
+
+            WINTRUST_DATA TrustData = new WINTRUST_DATA();
+            TrustData.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+            TrustData.dwUIChoice = WTD_UI_NONE;
+            TrustData.dwUnionChoice = WTD_CHOICE_FILE;
+            TrustData.pFile = Marshal.AllocHGlobal((int)FileInfo.cbStruct);
+            Marshal.StructureToPtr(FileInfo, TrustData.pFile, false);
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref TrustData) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(TrustData.pFile, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(TrustData.pFile);
+            }
         }
 
         private bool ValidateSupportDlls()
@@ -1396,6 +1453,10 @@ namespace BatteryTest
 
         private uint GetBatteryCapacity(byte ChargeIndex, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo)
         {
+            if (BatteryInfo[ChargeIndex].FullChargeCapacity == 0)
+            {
+                return 0;
+            }
             return ((uint)(BatteryData[ChargeIndex].RemainingCapacity * 100 / BatteryInfo[ChargeIndex].FullChargeCapacity));
         }
 
@@ -1425,6 +1486,7 @@ namespace BatteryTest
         {
             byte i;
             string SystemID = GetSystemID();
+            XmlWriter textWriter = null;
 
             try
             {
@@ -1445,7 +1507,7 @@ namespace BatteryTest
                     {
                         Directory.CreateDirectory(BatteryXMLDirectory);
 
-                        if (!(BatteryXMLDirectory.Substring(BatteryXMLDirectory.Length - 1, 1).Equals('/')) && !(BatteryXMLDirectory.Substring(BatteryXMLDirectory.Length - 1, 1).Equals('\\')))
+                        if (!(BatteryXMLDirectory.Substring(BatteryXMLDirectory.Length - 1, 1).Equals("/")) && !(BatteryXMLDirectory.Substring(BatteryXMLDirectory.Length - 1, 1).Equals("\\")))
                         {
                             BatteryXMLDirectory += '/';
                         }
@@ -1461,7 +1523,6 @@ namespace BatteryTest
                 XmlWriterSettings writerSettings = new XmlWriterSettings();
                 writerSettings.Indent = true;
 
-                XmlWriter textWriter;
                 if (OutFileSpecified)
                 {
                     textWriter = XmlWriter.Create(OutXmlfile, writerSettings);
@@ -1544,7 +1605,15 @@ namespace BatteryTest
             }
             catch (System.Exception e)
             {
-                DebugPrint("Writing XML Log threw an Exception: " + e.Message);
+                Console.WriteLine("Writing XML Log threw an Exception: " + e.Message);
+                WriteDebugLogs("Writing XML Log threw an Exception: " + e.Message);
+            }
+            finally
+            {
+                if (textWriter != null)
+                {
+                    textWriter.Close();
+                }
             }
         }
 
@@ -2152,7 +2221,7 @@ namespace BatteryTest
 
 
             GetBatteryTestData(SelectedBatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
-            if (BatteryData[SelectedBatteryIndex].Present == false)
+            if ((SelectedBatteryIndex >= BatteryData.Length) || (BatteryData[SelectedBatteryIndex].Present == false))
             {
                 HandleTestError("Battery Specified for Calibration Test is not Present.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_INVALID_BATTERY_INDEX);
                 return false;
@@ -2309,6 +2378,11 @@ namespace BatteryTest
                             HandleTestError("Battery Calibration Charge Timeout.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_CHARGE_TIMEOUT);
                             return EndBatteryCalibrationTest();
                         }
+                    }
+                    else
+                    {
+                        LastBatteryCapacity = BatteryCapacity;
+                        BatteryChargeTimerStart = DateTime.Now;
                     }
                     ACPowerOn = GetACPowerStatus();
                     if (ACPowerOn == false)
@@ -2589,6 +2663,11 @@ namespace BatteryTest
                                     return EndBatteryCalibrationTest();
                                 }
                             }
+                            else
+                            {
+                                LastBatteryCapacity = BatteryCapacity;
+                                BatteryChargeTimerStart = DateTime.Now;
+                            }
                         }
                     }
 
@@ -2728,19 +2807,19 @@ namespace BatteryTest
             SetBatteryChargeState(99, ChargeControl.Normal);
 
             GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-            if ((BatteryInfo[ChargeIndex].StatusWord & 0x9000) != 0)
+            if ((ChargeIndex < BatteryInfo.Length) && ((BatteryInfo[ChargeIndex].StatusWord & 0x9000) != 0))
             {
                 HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                 return false;
             }
 
-            if (BatteryInfo[ChargeIndex].CycleCount > ChargeTest_FailCycleCount)
+            if ((ChargeIndex < BatteryInfo.Length) && (BatteryInfo[ChargeIndex].CycleCount > ChargeTest_FailCycleCount))
             {
                 HandleTestError("Battery Cycle Count Failure. Value:" + BatteryInfo[ChargeIndex].CycleCount + " Limit:" + ChargeTest_FailCycleCount, BatteryTestErrorCodes.ERROR_CHARGETEST_CYCLE_COUNT_FAILURE);
                 return false;
             }
 
-            if (BatteryData[ChargeIndex].Present == false)
+            if ((ChargeIndex >= BatteryData.Length) || (BatteryData[ChargeIndex].Present == false))
             {
                 HandleTestError("Battery Specified for Charge Test is not Present.", BatteryTestErrorCodes.ERROR_CHARGETEST_INVALID_BATTERY_INDEX);
                 return false;
@@ -2989,6 +3068,13 @@ namespace BatteryTest
 
                                 while (ChargeCapacity > ChargeTest_UpperParkValue)
                                 {
+                                    Status = SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge);
+                                    if (Status != enReturnCode.e_OK)
+                                    {
+                                        HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
+                                        return false;
+                                    }
+
                                     VisionControlFileCheck(false, CyclesRemaining);
 
                                     if (!CheckBatteryAlarms(ChargeIndex, BatteryData, BatteryInfo))
@@ -3093,6 +3179,11 @@ namespace BatteryTest
                                         HandleTestError("Battery Charge Timeout.", BatteryTestErrorCodes.ERROR_CHARGETEST_CHARGE_TIMEOUT);
                                         return false;
                                     }
+                                }
+                                else
+                                {
+                                    LastChargeCapacity = ChargeCapacity;
+                                    ChargeTimerStart = DateTime.Now;
                                 }
                             }
 
@@ -3242,7 +3333,7 @@ namespace BatteryTest
                             }
 
                             BatteryData[i].FullCharge = false;
-                            if (((BatteryData[i].RemainingCapacity * 100) / BatteryInfo[i].FullChargeCapacity) > 99)
+                            if (GetBatteryCapacity(i, BatteryData, BatteryInfo) > 99)
                             {
                                 BatteryData[i].FullCharge = true;
                             }
@@ -3288,7 +3379,7 @@ namespace BatteryTest
                                 (BatteryData[i].BatteryCharge == true) &&
                                 (BatteryData[i].ChargeTempOk == true) &&
                                 (BatteryData[i].FullChargeStatus == false) &&
-                                (((BatteryData[i].RemainingCapacity * 100) / BatteryInfo[i].FullChargeCapacity) < 90) &&
+                                (GetBatteryCapacity(i, BatteryData, BatteryInfo) < 90) &&
                                 (ACadapterOK != false) &&
                                 (BatteryData[i].DeepDischarge == false) &&
                                 (BatteryData[i].LowVoltageDisable == false))
@@ -3319,7 +3410,7 @@ namespace BatteryTest
                                 WriteDebugLogs("Will not check battery charging since the FullChargeStatus variable is TRUE");
 
                             }
-                            else if (((BatteryData[i].RemainingCapacity * 100) / BatteryInfo[i].FullChargeCapacity) >= 90)
+                            else if (GetBatteryCapacity(i, BatteryData, BatteryInfo) >= 90)
                             {
                                 WriteDebugLogs("Will not check battery charging since the remaining capacity is bigger than 90%");
 
@@ -3660,7 +3751,7 @@ namespace BatteryTest
                                 {
                                     Directory.CreateDirectory(BT.XMLDirectory);
 
-                                    if (!(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('/')) && !(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals('\\')))
+                                    if (!(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals("/")) && !(BT.XMLDirectory.Substring(BT.XMLDirectory.Length - 1, 1).Equals("\\")))
                                     {
                                         BT.XMLDirectory += '/';
                                     }

@@ -61,6 +61,14 @@ namespace BatteryTest.Tests
             Assert.Equal("2", Result(1, "v[@i='3']"));
             Assert.Equal("95", Result(0, "v[@i='11']"));
             Assert.Equal("True", Result(0, "v[@i='10']"));
+
+            Set("//device[@instance='2']//LastFullChargeCapacity", 0);
+            Assert.Equal(0, Run("-test=machine.xml", "-log=" + Dir + "/battery.xml"));
+            Assert.Equal("0", Result(1, "p[@i='2']"));
+            Assert.Equal("False", Result(1, "v[@i='14']"));
+
+            Assert.Equal(0, Run("-test=machine.xml", "-log=" + Dir + "/missing/battery.xml"));
+            Assert.Contains("Writing XML Log threw an Exception", Output);
         }
 
         [Fact]
@@ -144,6 +152,12 @@ namespace BatteryTest.Tests
             string Ending = Output.Substring(Output.IndexOf("Battery Alarm Detected. Ending Test."));
             Assert.Contains("Charge control change: 0 : Normal", Ending);
             Assert.Contains("Calibration Test Failed.", Ending);
+
+            Reset();
+            Set("//ChargeControl", -1);
+            Set("//device[@instance='1']//LastFullChargeCapacity", 0);
+            Assert.Equal(0, Run("-test=machine.xml", "-subtest=calibration", "-debug"));
+            Assert.Contains("Failed Setting Battery to Forced Charge.", Output);
         }
 
         [Fact]

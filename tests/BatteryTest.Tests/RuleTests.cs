@@ -89,9 +89,11 @@ namespace BatteryTest.Tests
                 new[] { "chargetest", "//ACStatus", "true", "-failcyclecount=84", "Battery Cycle Count Failure. Value:85 Limit:84" },
                 new[] { "chargetest", "//ACStatus", "true", "-failfullchargecapacity=96", "Battery Full Charge Capacity Failure. Value:95 Limit:96" },
                 new[] { "chargetest", "//ACStatus", "true", "-batteryindex=2", "Battery Specified for Charge Test is not Present." },
+                new[] { "chargetest", "//ACStatus", "true", "-batteryindex=3", "Battery Specified for Charge Test is not Present." },
                 new[] { "calibration", "//ACStatus", "false", "-debug", "CalibrationTest requires AC Power." },
                 new[] { "calibration", "//ChargeControl", "0", "-debug", "Charge Control is not supported, test only available with a single battery." },
                 new[] { "calibration", "//ACStatus", "true", "-batteryindex=2", "Battery Specified for Calibration Test is not Present." },
+                new[] { "calibration", "//ACStatus", "true", "-batteryindex=3", "Battery Specified for Calibration Test is not Present." },
             };
             foreach (string[] Case in Cases)
             {
