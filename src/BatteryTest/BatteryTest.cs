@@ -206,12 +206,11 @@ namespace BatteryTest
             {
                 if (DebugLogDirectory != null) //Input Directory.
                 {
-                    string TempString = (string)DebugLogDirectory;
+                    string TempString = DebugLogDirectory;
                     if (DebugLogDirectory.Length == 0) //No Output Directory.
                     {
-                        TempString = DefaultXMLPath;
-                        Directory.CreateDirectory(TempString);
-                        DebuglogFileName = (string)TempString + "Debug.log";
+                        Directory.CreateDirectory(DefaultXMLPath);
+                        DebuglogFileName = DefaultXMLPath + "Debug.log";
                     }
                     else if (TempString.ToLower().Contains(".log")) //Output File.
                     {
@@ -226,14 +225,13 @@ namespace BatteryTest
                             TempString += '/';
                         }
 
-                        DebuglogFileName = (string)TempString + "Debug.log";
+                        DebuglogFileName = TempString + "Debug.log";
                     }//Not end with .log and no out file(with directory)
                 }
                 else
                 {
-                    string TempString = (string)DefaultXMLPath;
-                    Directory.CreateDirectory(TempString);
-                    DebuglogFileName = (string)TempString + "Debug.log";
+                    Directory.CreateDirectory(DefaultXMLPath);
+                    DebuglogFileName = DefaultXMLPath + "Debug.log";
                 }
             }
             catch (System.Exception e)
@@ -580,12 +578,12 @@ namespace BatteryTest
 
                 if (para.ToLower().StartsWith("-x="))
                 {
-                    XMLDirectory = (string)para.ToLower().Substring(3);
+                    XMLDirectory = para.ToLower().Substring(3);
                 }
 
                 if (para.ToLower().StartsWith("-log="))
                 {
-                    BatteryXMLDirectory = (string)para.ToLower().Substring(5);
+                    BatteryXMLDirectory = para.ToLower().Substring(5);
                 }
 
                 if (para.ToLower().Equals("-subtest=chargetest") || para.ToLower().Equals("-subtest=\"chargetest\""))
@@ -615,7 +613,7 @@ namespace BatteryTest
 
                 if (para.ToLower().StartsWith("-debuglog="))
                 {
-                    DebugLogDirectory = (string)para.ToLower().Substring(10);
+                    DebugLogDirectory = para.ToLower().Substring(10);
                 }
 
                 if (para.ToLower().Equals("-debug"))
@@ -625,7 +623,7 @@ namespace BatteryTest
 
                 if (para.ToLower().StartsWith("-test="))
                 {
-                    TestInputFile = (string)para.ToLower().Substring(6);
+                    TestInputFile = para.ToLower().Substring(6);
                     ParseTestInputFile();
                 }
 
@@ -3737,13 +3735,12 @@ namespace BatteryTest
                         {
                             if (BT.XMLDirectory != null) //Input Directory.
                             {
-                                string TempString = (string)BT.XMLDirectory;
                                 if (BT.XMLDirectory.Length == 0) //No Output Directory.
                                 {
                                     Directory.CreateDirectory(BT.DefaultXMLPath);
                                     BatteryXmlData[BatteryIndex].Save(BT.DefaultXMLPath + "RawDumpForBattery" + BatteryIndex + ".xml");
                                 }
-                                else if (TempString.ToLower().Contains(".xml")) //Output File.
+                                else if (BT.XMLDirectory.ToLower().Contains(".xml")) //Output File.
                                 {
                                     BatteryXmlData[BatteryIndex].Save(BT.XMLDirectory);
                                 }
