@@ -922,14 +922,12 @@ namespace BatteryTest
             ManagementObjectSearcher mSearcher = new ManagementObjectSearcher("Select * from Win32_BaseBoard");
             ManagementObjectCollection collection = mSearcher.Get();
             PropertyDataCollection props;
-            string SystemID;
             foreach (ManagementObject oReturn in collection)
             {
                 props = oReturn.Properties;
                 if (props["Product"].Value != null)
                 {
-                    SystemID = props["Product"].Value.ToString();
-                    return SystemID;
+                    return props["Product"].Value.ToString();
                 }
 
             }
@@ -1046,7 +1044,7 @@ namespace BatteryTest
 
         private bool GetCASLVersionInfo()
         {
-            enReturnCode Status = new enReturnCode();
+            enReturnCode Status;
             object VarOut;
             string CASLVersion;
             string CASLFileVersion;
@@ -1079,7 +1077,7 @@ namespace BatteryTest
 
         private bool GetSmartAdapterStatus(ref UInt32 ACAdapterStatus)
         {
-            enReturnCode Status = new enReturnCode();
+            enReturnCode Status;
             object VarOut;
 
 
@@ -1119,7 +1117,6 @@ namespace BatteryTest
             {
                 return 2;
             }
-            SystemBattCount = 0;
             PropertyDataCollection props;
             foreach (ManagementObject oReturn in pnpCollection)
             {
@@ -1262,9 +1259,7 @@ namespace BatteryTest
             CaslStatus = CaslCommandGetWrapper("Diags.BatteryChargeControlOverride", out VarOut);
             if (CaslStatus == enReturnCode.e_OK)
             {
-                byte[] ConvertStatusArray = BitConverter.GetBytes((uint)VarOut);
-
-                Status = (uint)((ConvertStatusArray[3] << 24) | (ConvertStatusArray[2] << 16) | (ConvertStatusArray[1] << 8) | ConvertStatusArray[0]);
+                Status = (uint)VarOut;
                 return ChargeControlSupport.Supported;
             }
             else
@@ -1289,7 +1284,7 @@ namespace BatteryTest
         private enReturnCode SetBatteryChargeState(byte BatteryIndex, ChargeControl ChargeState)
         {
             ChargeCommand CaslChargeCommand = new ChargeCommand();
-            enReturnCode Status = new enReturnCode();
+            enReturnCode Status;
             CaslChargeCommand.Input = 0;
             CaslChargeCommand.SelectedBattery = (BatteryIndex == 99) ? (byte)0 : BatteryIndex;
             CaslChargeCommand.Command = (byte)ChargeState;
@@ -2829,7 +2824,7 @@ namespace BatteryTest
                 return false;
             }
             
-            PercentHealth = (uint)((BatteryInfo[ChargeIndex].FullChargeCapacity * 100) / (BatteryInfo[ChargeIndex].DesignCapacity == 0 ? 1 : BatteryInfo[ChargeIndex].DesignCapacity));
+            PercentHealth = (uint)((BatteryInfo[ChargeIndex].FullChargeCapacity * 100) / BatteryInfo[ChargeIndex].DesignCapacity);
             if (PercentHealth < ChargeTest_FailFullChargeCapacity)
             {
                 HandleTestError("Battery Full Charge Capacity Failure. Value:" + PercentHealth + " Limit:" + ChargeTest_FailFullChargeCapacity, BatteryTestErrorCodes.ERROR_CHARGETEST_FULL_CHARGE_CAPACITY_FAILURE);
