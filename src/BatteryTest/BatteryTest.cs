@@ -252,10 +252,10 @@ namespace BatteryTest
                     textFile = new FileStream(DebuglogFileName, FileMode.Create, FileAccess.Write);
 
                 }
-                StreamWriter textWriter2 = new StreamWriter(textFile);
+                StreamWriter textWriter = new StreamWriter(textFile);
 
-                textWriter2.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + " " + Message);
-                textWriter2.Close();
+                textWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + " " + Message);
+                textWriter.Close();
                 textFile.Close();
 
             }
@@ -1978,7 +1978,7 @@ namespace BatteryTest
             bool ACPowerOn;
             ushort RetryCount = 3;
             bool ACIdleResult;
-            uint ACADapterStatus = 99;
+            uint ACAdapterStatus = 99;
 
             ACPowerOn = GetACPowerStatus();
 
@@ -2064,10 +2064,10 @@ namespace BatteryTest
                 return false;
             }
 
-            GetSmartAdapterStatus(ref ACADapterStatus);
-            if (ACADapterStatus != 99)
+            GetSmartAdapterStatus(ref ACAdapterStatus);
+            if (ACAdapterStatus != 99)
             {
-                switch (ACADapterStatus)
+                switch (ACAdapterStatus)
                 {
                     case 0://Smart Adapter not supported.
                         if (CDM_Mode)
@@ -2148,11 +2148,11 @@ namespace BatteryTest
             uint PercentComplete;
             uint PercentRange;
             string SystemID;
-            uint SupplierResult;
+            uint BatteryDataTestResult;
             object BatteryDataXmlString;
             ConsoleKeyInfo KeyInfo;
 
-            Func<bool> EndBattCalibTest_NoUpdate = () =>
+            Func<bool> CompleteBatteryCalibrationTest = () =>
             {
                 if (CDM_Mode)
                 {
@@ -2338,8 +2338,8 @@ namespace BatteryTest
 
                     Thread.Sleep(30000);
 
-                    SupplierResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
-                    if (SupplierResult == 0)
+                    BatteryDataTestResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
+                    if (BatteryDataTestResult == 0)
                     {
                         BatteryXmlData[SelectedBatteryIndex] = new XmlDocument();
                         BatteryXmlData[SelectedBatteryIndex].LoadXml((string)BatteryDataXmlString);
@@ -2347,7 +2347,7 @@ namespace BatteryTest
                     }
                     else
                     {
-                        BatteryData[SelectedBatteryIndex].TestResult = SupplierResult;
+                        BatteryData[SelectedBatteryIndex].TestResult = BatteryDataTestResult;
                     }
                     BatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
 
@@ -2451,7 +2451,7 @@ namespace BatteryTest
                         KeyInfo = Console.ReadKey(true);
                         if (KeyInfo.Key == ConsoleKey.Escape)
                         {
-                            return EndBattCalibTest_NoUpdate();
+                            return CompleteBatteryCalibrationTest();
                         }
                     }
                     else
@@ -2518,7 +2518,7 @@ namespace BatteryTest
                             KeyInfo = Console.ReadKey(true);
                             if (KeyInfo.Key == ConsoleKey.Escape)
                             {
-                                return EndBattCalibTest_NoUpdate();
+                                return CompleteBatteryCalibrationTest();
                             }
                         }
                         else
@@ -2526,8 +2526,8 @@ namespace BatteryTest
                             Thread.Sleep(30000);
                         }
 
-                        SupplierResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
-                        if (SupplierResult == 0)
+                        BatteryDataTestResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
+                        if (BatteryDataTestResult == 0)
                         {
                             BatteryXmlData[SelectedBatteryIndex] = new XmlDocument();
                             BatteryXmlData[SelectedBatteryIndex].LoadXml((string)BatteryDataXmlString);
@@ -2535,7 +2535,7 @@ namespace BatteryTest
                         }
                         else
                         {
-                            BatteryData[SelectedBatteryIndex].TestResult = SupplierResult;
+                            BatteryData[SelectedBatteryIndex].TestResult = BatteryDataTestResult;
                         }
                         BatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
 
@@ -2614,7 +2614,7 @@ namespace BatteryTest
                                 KeyInfo = Console.ReadKey(true);
                                 if (KeyInfo.Key == ConsoleKey.Escape)
                                 {
-                                    return EndBattCalibTest_NoUpdate();
+                                    return CompleteBatteryCalibrationTest();
                                 }
                             }
                             else
@@ -2622,8 +2622,8 @@ namespace BatteryTest
                                 Thread.Sleep(30000);
                             }
 
-                            SupplierResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
-                            if (SupplierResult == 0)
+                            BatteryDataTestResult = GetBatteryInfo(SelectedBatteryIndex, out BatteryDataXmlString);
+                            if (BatteryDataTestResult == 0)
                             {
                                 BatteryXmlData[SelectedBatteryIndex] = new XmlDocument();
                                 BatteryXmlData[SelectedBatteryIndex].LoadXml((string)BatteryDataXmlString);
@@ -2631,7 +2631,7 @@ namespace BatteryTest
                             }
                             else
                             {
-                                BatteryData[SelectedBatteryIndex].TestResult = SupplierResult;
+                                BatteryData[SelectedBatteryIndex].TestResult = BatteryDataTestResult;
                             }
                             BatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
 
@@ -2715,7 +2715,7 @@ namespace BatteryTest
                                 KeyInfo = Console.ReadKey(true);
                                 if (KeyInfo.Key == ConsoleKey.Escape)
                                 {
-                                    return EndBattCalibTest_NoUpdate();
+                                    return CompleteBatteryCalibrationTest();
                                 }
                             }
                             else
@@ -2749,7 +2749,7 @@ namespace BatteryTest
             }
             WriteDebugLogs("Calibration: Battery" + SelectedBatteryIndex.ToString() + "Calibration Completed");
 
-            return EndBattCalibTest_NoUpdate();
+            return CompleteBatteryCalibrationTest();
         }
 
         private bool BatteryChargeTest(byte ChargeIndex, bool ACPowerOn, UInt16 BatteryCount, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo)
