@@ -1344,7 +1344,7 @@ namespace BatteryTest
                         WriteDebugLogs("GetChargeControlStatus Failed.");
                         ChargeControlSupported = ChargeControlSupport.Failed;
                     }
-                    else if (((ChargeControlStatus & 0xFF) != 0x01) && ((ChargeControlStatus & 0xFF) != 0xFF))
+                    else if (((ChargeControlStatus & 0xFF) != (uint)ChargeControl.ForcedCharge) && ((ChargeControlStatus & 0xFF) != (uint)ChargeControl.NotPresent))
                     {
                         DebugPrint("Forced Charge Primary Battery Failed. Status " + ChargeControlStatus.ToString("X"));
                         WriteDebugLogs("Forced Charge Primary Battery Failed. Status " + ChargeControlStatus.ToString("X"));
@@ -1372,7 +1372,7 @@ namespace BatteryTest
                         WriteDebugLogs("GetChargeControlStatus Failed.");
                         ChargeControlSupported = ChargeControlSupport.Failed;
                     }
-                    else if ((((ChargeControlStatus & 0xFF00) >> 8) != 0x01) && (((ChargeControlStatus & 0xFF00) >> 8) != 0xFF))
+                    else if ((((ChargeControlStatus & 0xFF00) >> 8) != (uint)ChargeControl.ForcedCharge) && (((ChargeControlStatus & 0xFF00) >> 8) != (uint)ChargeControl.NotPresent))
                     {
                         DebugPrint("Forced Charge Secondary Battery Failed. Status " + ChargeControlStatus.ToString("X"));
                         WriteDebugLogs("Forced Charge Secondary Battery Failed. Status " + ChargeControlStatus.ToString("X"));
@@ -1400,7 +1400,7 @@ namespace BatteryTest
                         WriteDebugLogs("GetChargeControlStatus Failed.");
                         ChargeControlSupported = ChargeControlSupport.Failed;
                     }
-                    else if ((((ChargeControlStatus & 0xFF0000) >> 16) != 0x01) && (((ChargeControlStatus & 0xFF0000) >> 16) != 0xFF))
+                    else if ((((ChargeControlStatus & 0xFF0000) >> 16) != (uint)ChargeControl.ForcedCharge) && (((ChargeControlStatus & 0xFF0000) >> 16) != (uint)ChargeControl.NotPresent))
                     {
                         DebugPrint("Forced Charge Third Battery Failed. Status " + ChargeControlStatus.ToString("X"));
                         WriteDebugLogs("Forced Charge Third Battery Failed. Status " + ChargeControlStatus.ToString("X"));
@@ -2800,7 +2800,7 @@ namespace BatteryTest
             SetBatteryChargeState(99, ChargeControl.Normal);
 
             GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-            if ((ChargeIndex < BatteryInfo.Length) && ((BatteryInfo[ChargeIndex].StatusWord & 0x9000) != 0))
+            if ((ChargeIndex < BatteryInfo.Length) && ((BatteryInfo[ChargeIndex].StatusWord & (BATT_STATUS_OVER_CHARGED_ALARM | BATT_STATUS_OVER_TEMP_ALARM)) != 0))
             {
                 HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                 return false;
@@ -3302,7 +3302,7 @@ namespace BatteryTest
                             }
 
                             BatteryData[i].ChargeTempOk = true;
-                            if ((BatteryInfo[i].Temperature > BAT_MANUF_SIGNATURE_BYTE1) || BatteryData[i].TempAlarm == true)
+                            if ((BatteryInfo[i].Temperature > 45) || BatteryData[i].TempAlarm == true)
                             {
                                 BatteryData[i].ChargeTempOk = false;
                             }
